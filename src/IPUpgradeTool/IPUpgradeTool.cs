@@ -627,7 +627,7 @@ namespace JALRATIX.IPUpgradeTool
                 try
                 {
                     myUdpClient = new UdpClient();
-                    System.Net.IPAddress.TryParse("224.0.23.12", out remoteIP);
+                    System.Net.IPAddress.TryParse(System.Configuration.ConfigurationManager.AppSettings["ScanAddress"] ?? "224.0.23.12", out remoteIP);
                     iep = new System.Net.IPEndPoint(remoteIP, 3671);
                     IAP_Scan();
                     DeviceData = new SCANDATA[100];
@@ -1019,7 +1019,7 @@ namespace JALRATIX.IPUpgradeTool
                 DeviceData = new SCANDATA[100];
                 DeviceCnt = 0;
                 myUdpClient = new System.Net.Sockets.UdpClient();
-                System.Net.IPAddress.TryParse("224.0.23.12", out remoteIP);
+                System.Net.IPAddress.TryParse(System.Configuration.ConfigurationManager.AppSettings["ScanAddress"] ?? "224.0.23.12", out remoteIP);
                 iep = new System.Net.IPEndPoint(remoteIP, 3671);
                 IAP_Scan();
                 //开始接收
