@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -8,17 +10,25 @@ namespace JALRATIX.Tests
 {
     /// <summary>
     /// Plays IP devices on loopback: socket n is bound to 127.0.0.(n+1):3671. Scan requests reach
-    /// socket 0, and each socket answers them with its own replies.
+    /// socket 0, and each socket answers them with its own replies. Upgrade telegrams are checked
+    /// (CRC16, sequence number) and answered with Status[n]; a null status never answers.
     /// </summary>
     sealed class FakeDevices : IDisposable
     {
         public int Scans;
+        public readonly byte?[] Status;
+        public readonly List<string> Faults = new List<string>();
+        public byte[] Image;
+        MemoryStream image = new MemoryStream();
+        int sequence;
         readonly UdpClient[] sockets;
         readonly byte[][][] replies;
 
         public FakeDevices(params byte[][][] replies)
         {
             this.replies = replies;
+            Status = new byte?[replies.Length];
+            for (int n = 0; n < replies.Length; n++) Status[n] = 0;
             sockets = replies.Select((r, n) => new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0." + (n + 1)), 3671))).ToArray();
             foreach (UdpClient socket in sockets) new Thread(() => Serve(socket)) { IsBackground = true }.Start();
         }
@@ -56,10 +66,34 @@ namespace JALRATIX.Tests
                         for (int n = 0; n < sockets.Length; n++)
                             foreach (byte[] reply in replies[n]) sockets[n].Send(reply, reply.Length, from);
                     }
+                    else if (Status[Array.IndexOf(sockets, socket)] is byte status)
+                    {
+                        Upgrade(telegram);
+                        byte[] answer = { 0x0B, 0xC4, telegram[2], telegram[3], 0x00, 0x08, telegram[6], status };
+                        socket.Send(answer, answer.Length, from);
+                    }
                 }
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
+        }
+
+        void Upgrade(byte[] telegram)
+        {
+            int length = telegram[4] * 256 + telegram[5];
+            byte[] crc = SerialPortUpgradeTool.CRC16.ConCRC(ref telegram, length);
+            if (telegram.Length != length + 2 || telegram[length] != crc[0] || telegram[length + 1] != crc[1])
+                Faults.Add("CRC of telegram " + telegram[6].ToString("X2"));
+            int number = telegram[2] * 256 + telegram[3];
+            if (number != sequence + 1 && number != sequence) Faults.Add("sequence " + number + " after " + sequence);
+            sequence = number;
+            if (telegram[6] == 0xF1) image = new MemoryStream();
+            if (telegram[6] == 0x02)
+            {
+                image.Position = (telegram[9] << 16) + (telegram[10] << 8) + telegram[11];
+                image.Write(telegram, 13, length - 13);
+            }
+            if (telegram[6] == 0xF2) Image = image.ToArray();
         }
 
         public void Dispose()
