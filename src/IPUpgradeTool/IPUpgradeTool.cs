@@ -1126,8 +1126,8 @@ namespace JALRATIX.IPUpgradeTool
             //获得配置文件并且初始化
             GetIPIAPConfig();
             MessageBox.Show("更多设备配置获取成功，并保存在ipiapconfig.txt中");
-            label4.Text = "配置已更新";
             InitIPIAPConfig();
+            label4.Text = "配置已更新";
 
         }
         /// <summary>
@@ -1135,7 +1135,7 @@ namespace JALRATIX.IPUpgradeTool
         /// </summary>
         private void GetIPIAPConfig()
         {
-            HttpWebRequest webRequest = WebRequest.Create("http://updates.example/app/ipconfig.txt") as HttpWebRequest;
+            HttpWebRequest webRequest = WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["IPConfigUrl"] ?? "http://updates.example/app/ipconfig.txt") as HttpWebRequest;
             HttpWebResponse webResponse = webRequest.GetResponse() as HttpWebResponse;
             Stream ReceiveStream;
             ReceiveStream = webResponse.GetResponseStream();
