@@ -335,9 +335,9 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     ToolStripStatusLabel toolstripstatuslabel = null;
                     try
                     {
-                        // "as" never throws, so this catch is never reached. A wrong parent type
-                        // shows up as null and fails at the membership check below.
-                        statusstrip = controlParent as System.Windows.Forms.StatusStrip;
+                        // The cast throws for a parent of another type, and this catch turns that
+                        // into the wrong-type message. A null parent passes as null.
+                        statusstrip = (System.Windows.Forms.StatusStrip)controlParent;
                     }
                     catch
                     {
@@ -345,10 +345,9 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     }
                     try
                     {
-                        // The same applies to the child: a wrong type gives null here, and the
-                        // error appears in the membership check rather than as the wrong-type
+                        // The same applies to the child: a wrong type gives the wrong-type
                         // message.
-                        toolstripstatuslabel = controlChild as ToolStripStatusLabel;
+                        toolstripstatuslabel = (ToolStripStatusLabel)controlChild;
                     }
                     catch
                     {
@@ -418,7 +417,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     ToolStripStatusLabel toolstripstatuslabel = null;
                     try
                     {
-                        statusstrip = controlParent as System.Windows.Forms.StatusStrip;
+                        statusstrip = (System.Windows.Forms.StatusStrip)controlParent;
                     }
                     catch
                     {
@@ -426,7 +425,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     }
                     try
                     {
-                        toolstripstatuslabel = controlChild as ToolStripStatusLabel;
+                        toolstripstatuslabel = (ToolStripStatusLabel)controlChild;
                     }
                     catch
                     {
@@ -486,7 +485,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     ToolStripStatusLabel toolstripstatuslabel = null;
                     try
                     {
-                        statusstrip = controlParent as System.Windows.Forms.StatusStrip;
+                        statusstrip = (System.Windows.Forms.StatusStrip)controlParent;
                     }
                     catch
                     {
@@ -494,7 +493,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     }
                     try
                     {
-                        toolstripstatuslabel = controlChild as ToolStripStatusLabel;
+                        toolstripstatuslabel = (ToolStripStatusLabel)controlChild;
                     }
                     catch
                     {
@@ -561,7 +560,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     ToolStripProgressBar toolstripprogressbar = null;
                     try
                     {
-                        statusstrip = controlParent as System.Windows.Forms.StatusStrip;
+                        statusstrip = (System.Windows.Forms.StatusStrip)controlParent;
                     }
                     catch
                     {
@@ -569,7 +568,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     }
                     try
                     {
-                        toolstripprogressbar = controlChild as ToolStripProgressBar;
+                        toolstripprogressbar = (ToolStripProgressBar)controlChild;
                     }
                     catch
                     {
@@ -638,7 +637,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     ToolStripProgressBar toolstripprogressbar = null;
                     try
                     {
-                        statusstrip = controlParent as System.Windows.Forms.StatusStrip;
+                        statusstrip = (System.Windows.Forms.StatusStrip)controlParent;
                     }
                     catch
                     {
@@ -646,7 +645,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     }
                     try
                     {
-                        toolstripprogressbar = controlChild as ToolStripProgressBar;
+                        toolstripprogressbar = (ToolStripProgressBar)controlChild;
                     }
                     catch
                     {
