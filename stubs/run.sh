@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds, starts the stand-ins (two devices on loopback and the update server) and then the tool
+# Builds, starts the stand-ins (three devices on loopback and the update server) and then the tool
 # pointed at them.
 set -e
 cd "$(dirname "$0")/.."
