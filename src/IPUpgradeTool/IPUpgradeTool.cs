@@ -1040,12 +1040,7 @@ namespace JALRATIX.IPUpgradeTool
         {
             if (IAP_LVT.SelectedItems.Count == 0) return;
             IPU_IPAddress.Text = IAP_LVT.SelectedItems[0].Text;
-            int Selindex = IAP_LVT.SelectedItems[0].Index;
-            if (DeviceData == null || Selindex >= DeviceData.Length) return;
-            if (DeviceData[Selindex].DeviceData == null || DeviceData[Selindex].DeviceData.Length < 15) return;
-            uint DevID = DeviceData[Selindex].DeviceData[13];
-            DevID *= 256;
-            DevID += DeviceData[Selindex].DeviceData[14];
+            uint DevID = uint.Parse(IAP_LVT.SelectedItems[0].SubItems[1].Text, System.Globalization.NumberStyles.AllowHexSpecifier);
             IAP_DeviceIndex = IAP_GetDeviceInfo(DevID);
         }
         private void IAP_TimerOut_Tick(object sender, EventArgs e)

@@ -19,6 +19,8 @@ namespace JALRATIX.Tests
         public readonly byte?[] Status;
         public readonly List<string> Faults = new List<string>();
         public byte[] Image;
+        /// <summary>The last start (F1) telegram received.</summary>
+        public byte[] Start;
         MemoryStream image = new MemoryStream();
         int sequence;
         readonly UdpClient[] sockets;
@@ -87,7 +89,11 @@ namespace JALRATIX.Tests
             int number = telegram[2] * 256 + telegram[3];
             if (number != sequence + 1 && number != sequence) Faults.Add("sequence " + number + " after " + sequence);
             sequence = number;
-            if (telegram[6] == 0xF1) image = new MemoryStream();
+            if (telegram[6] == 0xF1)
+            {
+                image = new MemoryStream();
+                Start = telegram;
+            }
             if (telegram[6] == 0x02)
             {
                 image.Position = (telegram[9] << 16) + (telegram[10] << 8) + telegram[11];

@@ -22,12 +22,14 @@ namespace JALRATIX.Tests
             ui.Click("button4");
         }
 
-        /// <summary>Scans, waits for the rows and stops the scan.</summary>
-        static ListView Scan(Ui ui, int rows)
+        /// <summary>Scans, waits for the rows (and the next round's replies), clicks the row of ip if given, and stops the scan.</summary>
+        static ListView Scan(Ui ui, int rows, string ip = null)
         {
             var list = ui.Find<ListView>("IAP_LVT");
             ui.Click("IAP_ScanDevice");
             Assert.True(Ui.PumpUntil(() => list.Items.Count == rows, 10000));
+            Ui.Pump(300);
+            if (ip != null) Select(list, ip);
             ui.Click("IAP_ScanDevice");
             return list;
         }
@@ -37,23 +39,26 @@ namespace JALRATIX.Tests
             list.Items.Cast<ListViewItem>().Single(row => row.Text == ip).Selected = true;
         }
 
+        // An unlisted reply (APPID without a profile) comes first, so the row's index is not the reply's.
         [Fact]
-        public void UpdateSendsTheOpenedFileToTheSelectedDevice()
+        public void UpdateSendsTheOpenedFileToTheSelectedDeviceWithItsProfile()
         {
             string path = Firmware("firmware.bin", 1200);
-            using (var devices = new FakeDevices(new[] { ScanReply(0x0450, 0x21, 1) }))
+            using (var devices = new FakeDevices(new[] { ScanReply(0x1234, 0x10, 1) }, new[] { ScanReply(0x0450, 0x21, 2) }))
             using (var ui = new Ui(new IPUpgradeTool.IPUpgradeTool()))
             {
+                Scan(ui, 1, "127.0.0.2");
                 Open(ui, path);
                 Assert.Equal(path, ui.Find<TextBox>("textBox3").Text);
                 Assert.Equal("1200", ui.Find<TextBox>("Faddr").Text);
-                Select(Scan(ui, 1), "127.0.0.1");
+                Assert.Empty(ui.Messages);
 
                 ui.Click("IAP_Update");
                 Assert.True(ui.WaitMessage("固件更新成功！", 20000), string.Join(", ", ui.Messages));
                 Assert.Equal("UPDATE OK", ui.Find<Label>("label_ProgressMessage").Text);
                 Assert.Empty(devices.Faults);
                 Assert.Equal(File.ReadAllBytes(path), devices.Image);
+                Assert.Equal(new byte[] { 0x00, 0x49 }, devices.Start.Skip(9).Take(2));
             }
         }
 
