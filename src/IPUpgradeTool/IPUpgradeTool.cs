@@ -494,9 +494,10 @@ namespace JALRATIX.IPUpgradeTool
                 OpenPath = str;//保存打开文件的路径
                 FileName = System.IO.Path.GetFileName(str);
                 textBox3.Text = str;
+                System.IO.FileStream fileReadBin = null;
                 try
                 {
-                    System.IO.FileStream fileReadBin = new System.IO.FileStream(fileDialog.FileName, System.IO.FileMode.Open);
+                    fileReadBin = new System.IO.FileStream(fileDialog.FileName, System.IO.FileMode.Open);
                     System.IO.BinaryReader readerBin = new System.IO.BinaryReader(fileReadBin);
                     //数据将写入到二进制文件中，读出所有文件数据取出来
                     ReadBinLen = readerBin.BaseStream.Length;//获取文件字节长度
@@ -516,6 +517,8 @@ namespace JALRATIX.IPUpgradeTool
                 }
                 catch
                 {
+                    if (fileReadBin != null) fileReadBin.Close();
+                    ReadBinLen = 0;
                     System.Windows.Forms.MessageBox.Show("Read error");
                     return;
                 }
@@ -550,6 +553,7 @@ namespace JALRATIX.IPUpgradeTool
                 DataStatus = 0;
                 return;
             }
+            DataStatus = 1;
             //数据被转换为数据包阶段
             uint FrameData = 512;
             uint TelegramSum;
@@ -897,7 +901,8 @@ namespace JALRATIX.IPUpgradeTool
                 switch (IAP_TelegramStatus)
                 {
                     case 1:     //开始下载
-                        if (ReadBinLen == 0)
+                        MakeTelegram();
+                        if (ReadBinLen == 0 || DataStatus == 0)
                         {
                             IAP_TelegramStatus = TELEGRAM_ERROR_NONE;
                             IAP_ScanDevice.Enabled = true;

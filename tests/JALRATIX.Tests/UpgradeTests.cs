@@ -40,6 +40,7 @@ namespace JALRATIX.Tests
         }
 
         // An unlisted reply (APPID without a profile) comes first, so the row's index is not the reply's.
+        // The file is opened before the row is clicked; the next one, after it.
         [Fact]
         public void UpdateSendsTheOpenedFileToTheSelectedDeviceWithItsProfile()
         {
@@ -47,11 +48,10 @@ namespace JALRATIX.Tests
             using (var devices = new FakeDevices(new[] { ScanReply(0x1234, 0x10, 1) }, new[] { ScanReply(0x0450, 0x21, 2) }))
             using (var ui = new Ui(new IPUpgradeTool.IPUpgradeTool()))
             {
-                Scan(ui, 1, "127.0.0.2");
                 Open(ui, path);
+                Scan(ui, 1, "127.0.0.2");
                 Assert.Equal(path, ui.Find<TextBox>("textBox3").Text);
                 Assert.Equal("1200", ui.Find<TextBox>("Faddr").Text);
-                Assert.Empty(ui.Messages);
 
                 ui.Click("IAP_Update");
                 Assert.True(ui.WaitMessage("固件更新成功！", 20000), string.Join(", ", ui.Messages));
@@ -59,6 +59,12 @@ namespace JALRATIX.Tests
                 Assert.Empty(devices.Faults);
                 Assert.Equal(File.ReadAllBytes(path), devices.Image);
                 Assert.Equal(new byte[] { 0x00, 0x49 }, devices.Start.Skip(9).Take(2));
+
+                // A file that is not a multiple of 16 bytes has no data telegrams: it is not sent.
+                Open(ui, Firmware("odd.bin", 1000));
+                Assert.Equal(new[] { "固件更新成功！" }, ui.Messages);
+                ui.Click("IAP_Update");
+                Assert.True(ui.WaitMessage("没有打开固件，无法下载！", 5000), string.Join(", ", ui.Messages));
             }
         }
 
@@ -77,12 +83,16 @@ namespace JALRATIX.Tests
                 ui.Click("IAP_Update");
                 Assert.True(ui.WaitMessage("没有打开固件，无法下载！", 5000));
 
-                Open(ui, Firmware("oversized.bin", 262144 + 16));
-                Assert.Equal("Read error", ui.Messages.Last());
-
                 Open(ui, Firmware("firmware.bin", 1200));
                 ui.Click("IAP_Update");
                 Assert.True(ui.WaitMessage("没有选择设备，无法升级固件", 5000));
+
+                // A file that fails to read leaves nothing to send, not the file opened before it.
+                Open(ui, Firmware("oversized.bin", 262144 + 16));
+                Assert.Equal("Read error", ui.Messages.Last());
+                ui.Click("IAP_Update");
+                Assert.True(Ui.PumpUntil(() => ui.Messages.Count == 4, 5000));
+                Assert.Equal("没有打开固件，无法下载！", ui.Messages.Last());
             }
         }
 
