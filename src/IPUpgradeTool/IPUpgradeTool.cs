@@ -630,6 +630,7 @@ namespace JALRATIX.IPUpgradeTool
             {
                 try
                 {
+                    if (myUdpClient != null) myUdpClient.Close();
                     myUdpClient = new UdpClient();
                     System.Net.IPAddress.TryParse(System.Configuration.ConfigurationManager.AppSettings["ScanAddress"] ?? "224.0.23.12", out remoteIP);
                     iep = new System.Net.IPEndPoint(remoteIP, 3671);
@@ -921,6 +922,7 @@ namespace JALRATIX.IPUpgradeTool
                         IAP_StartFlag = true;
                         System.Net.IPAddress.TryParse(IPU_IPAddress.Text.Trim(), out remoteIP);
                         IAP_IEP = new System.Net.IPEndPoint(remoteIP, 3671);
+                        if (myUdpClient != null) myUdpClient.Close();
                         myUdpClient = new System.Net.Sockets.UdpClient();
                         IAP_ScanDevice.Enabled = false;
                         IAP_TelegramSequenceID = 0;
@@ -931,6 +933,7 @@ namespace JALRATIX.IPUpgradeTool
                     case IAP_STATUS_BUSY:     //正常下载中
                         if (TelegramCount == IAP_TelegramPos)
                         {
+                            myUdpClient.Close();
                             IAP_ScanDevice.Enabled = true;
                             IAP_Update.Text = "Update";
                             IAP_BusyFlag = false;
@@ -1023,6 +1026,7 @@ namespace JALRATIX.IPUpgradeTool
                 IAP_UpdateDeviceList();
                 DeviceData = new SCANDATA[100];
                 DeviceCnt = 0;
+                myUdpClient.Close();
                 myUdpClient = new System.Net.Sockets.UdpClient();
                 System.Net.IPAddress.TryParse(System.Configuration.ConfigurationManager.AppSettings["ScanAddress"] ?? "224.0.23.12", out remoteIP);
                 iep = new System.Net.IPEndPoint(remoteIP, 3671);
