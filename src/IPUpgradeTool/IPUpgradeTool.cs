@@ -304,7 +304,7 @@ namespace JALRATIX.IPUpgradeTool
         {
             // Display information about an exception in the message box.
 
-            string Message = null;
+            string Message = e.Message;
             string Caption;
             MessageBoxButtons MyMessageBoxButtons = MessageBoxButtons.OK;
 
@@ -1008,8 +1008,12 @@ namespace JALRATIX.IPUpgradeTool
                 }
 
             }
-            catch
+            catch (Exception eT)
             {
+                IAP_TelegramStatus = TELEGRAM_ERROR_NONE;
+                IAP_ScanDevice.Enabled = true;
+                IAP_Update.Text = "Update";
+                MessageBox.Show(eT.Message, "发送失败");
                 return;
             }
 
@@ -1128,7 +1132,15 @@ namespace JALRATIX.IPUpgradeTool
         private void Btn_GetMoreIPConfig_Click(object sender, EventArgs e)
         {
             //获得配置文件并且初始化
-            GetIPIAPConfig();
+            try
+            {
+                GetIPIAPConfig();
+            }
+            catch (Exception eT)
+            {
+                MessageBox.Show(eT.Message);
+                return;
+            }
             MessageBox.Show("更多设备配置获取成功，并保存在ipiapconfig.txt中");
             InitIPIAPConfig();
             label4.Text = "配置已更新";
@@ -1165,6 +1177,7 @@ namespace JALRATIX.IPUpgradeTool
             Init_DeviceInfo();
             byte[] Buf = new byte[10240];
             string str = "";
+            StreamReader r = null;
             try
             {
                 string path = System.AppDomain.CurrentDomain.BaseDirectory;
@@ -1173,7 +1186,7 @@ namespace JALRATIX.IPUpgradeTool
                 {
                     return;
                 }
-                StreamReader r = new StreamReader(path, System.Text.Encoding.Default);
+                r = new StreamReader(path, System.Text.Encoding.Default);
                 DefaultDevCnt = 4;
                 while ((str = r.ReadLine()) != null)
                 {
@@ -1195,8 +1208,9 @@ namespace JALRATIX.IPUpgradeTool
                 label4.Text = "配置已存在";
                 r.Close();
             }
-            catch (IOException e)
+            catch (Exception e)
             {
+                if (r != null) r.Close();
                 Console.WriteLine(e.ToString());
             }
         }

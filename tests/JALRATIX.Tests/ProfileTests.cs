@@ -19,6 +19,14 @@ namespace JALRATIX.Tests
             string served = "0460#21#KNX IP Router#0800b800#0800b000#19000#08024800#0800#08000000#\n"
                 + "0470#10#Broken#0800b800#\n"
                 + "F01C#10#IP Gateway Pro#08001800#08001000#1d800#0801f000#0800#08000000#\n";
+            // No server answers yet: the tool shows the error, saves nothing and stays open.
+            using (var ui = new Ui(new IPUpgradeTool.IPUpgradeTool()))
+            {
+                ui.Click("Btn_GetMoreIPConfig");
+                Assert.Single(ui.Messages);
+                Assert.False(File.Exists(saved));
+                Assert.NotEqual("配置已更新", ui.Find<Label>("label4").Text);
+            }
             using (var server = new HttpListener())
             {
                 server.Prefixes.Add("http://127.0.0.1:38671/app/");
