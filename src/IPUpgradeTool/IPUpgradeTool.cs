@@ -338,7 +338,7 @@ namespace JALRATIX.IPUpgradeTool
 
         #region HIDIAP
         #region Click Event
-        private void HIDIAP_Load(System.Object sender, System.EventArgs e)
+        private void IPUpgradeTool_Load(System.Object sender, System.EventArgs e)
         {
             this.Startup();
             this.Init_IAPListView();
@@ -459,7 +459,7 @@ namespace JALRATIX.IPUpgradeTool
         }
         #endregion
 
-        private void button1_Click(object sender, EventArgs e)
+        private void IAP_Update_Click(object sender, EventArgs e)
         {
             //将下载控制开启.
             if (IAP_BusyFlag) return;
@@ -620,11 +620,11 @@ namespace JALRATIX.IPUpgradeTool
             TelegramCount++;
         }
 
-        private void IAP_Timer_Tick(object sender, EventArgs e)
+        private void Dev_Ack_Tick(object sender, EventArgs e)
         {
         }
 
-        private void IPU_ScanDevice_Click(object sender, EventArgs e)
+        private void IAP_ScanDevice_Click(object sender, EventArgs e)
         {
             if (!scanflag)
             {
@@ -1280,7 +1280,7 @@ namespace JALRATIX.IPUpgradeTool
             resources.ApplyResources(this.IAP_Update, "IAP_Update");
             this.IAP_Update.Name = "IAP_Update";
             this.IAP_Update.UseVisualStyleBackColor = true;
-            this.IAP_Update.Click += new System.EventHandler(this.button1_Click);
+            this.IAP_Update.Click += new System.EventHandler(this.IAP_Update_Click);
             // 
             // button4
             // 
@@ -1356,7 +1356,7 @@ namespace JALRATIX.IPUpgradeTool
             // 
             // Dev_Ack
             // 
-            this.Dev_Ack.Tick += new System.EventHandler(this.IAP_Timer_Tick);
+            this.Dev_Ack.Tick += new System.EventHandler(this.Dev_Ack_Tick);
             // 
             // label2
             // 
@@ -1375,7 +1375,7 @@ namespace JALRATIX.IPUpgradeTool
             resources.ApplyResources(this.IAP_ScanDevice, "IAP_ScanDevice");
             this.IAP_ScanDevice.Name = "IAP_ScanDevice";
             this.IAP_ScanDevice.UseVisualStyleBackColor = true;
-            this.IAP_ScanDevice.Click += new System.EventHandler(this.IPU_ScanDevice_Click);
+            this.IAP_ScanDevice.Click += new System.EventHandler(this.IAP_ScanDevice_Click);
             // 
             // IAP_Scan_Timer
             // 
@@ -1419,7 +1419,7 @@ namespace JALRATIX.IPUpgradeTool
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "IPUpgradeTool";
-            this.Load += new System.EventHandler(this.HIDIAP_Load);
+            this.Load += new System.EventHandler(this.IPUpgradeTool_Load);
             this.panel_Progress.ResumeLayout(false);
             this.panel_Progress.PerformLayout();
             this.groupBox1.ResumeLayout(false);
