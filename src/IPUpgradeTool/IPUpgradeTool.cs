@@ -77,7 +77,7 @@ namespace JALRATIX.IPUpgradeTool
         private byte[] GlobleCmd = new byte[5];
         private byte[] TestDownLoadBuf = new byte[64];
         public int ModifyFlag = 0;
-        #endregion.
+        #endregion
 
         private const string formName = "K-BUS USB Upgrade Tool---";
         private const int USB_IO_TRS = 0;
@@ -721,7 +721,6 @@ namespace JALRATIX.IPUpgradeTool
         }
         private void EndReceive(IAsyncResult ar)
         {
-            string ip;
             try
             {
                 UdpState s = ar.AsyncState as UdpState;
@@ -848,10 +847,10 @@ namespace JALRATIX.IPUpgradeTool
         /// <summary>
         /// IAP输入数据处理
         /// </summary>
-        /// <param name="nInTelegaram"></param>
-        private void IAP_DevDataIn(byte[] nInTelegaram)
+        /// <param name="nInTelegram"></param>
+        private void IAP_DevDataIn(byte[] nInTelegram)
         {
-            DevInData = nInTelegaram;
+            DevInData = nInTelegram;
             DevInDataFlag = true;
         }
         private int IAP_ProcessDownloadResp()
@@ -861,7 +860,7 @@ namespace JALRATIX.IPUpgradeTool
             if (DevInData == null || DevInData.Length < 8) return (1000);
             if (!IAP_BusyFlag) return (1000);
             IAP_BusyFlag = false;
-            int iRe = 0; ;
+            int iRe = 0;
             int t = DevInData[2]; t <<= 8; t += DevInData[3];
             if (IAP_TelegramSequenceID != t) { iRe = 1; }
             else
@@ -1156,16 +1155,14 @@ namespace JALRATIX.IPUpgradeTool
             Stream ReceiveStream;
             ReceiveStream = webResponse.GetResponseStream();
             byte[] save = new byte[10240];
-            string LogName;
-            LogName = System.AppDomain.CurrentDomain.BaseDirectory;
-            Stream xx = new FileStream(System.AppDomain.CurrentDomain.BaseDirectory + "ipiapconfig.txt", FileMode.Create);
+            Stream ConfigFile = new FileStream(System.AppDomain.CurrentDomain.BaseDirectory + "ipiapconfig.txt", FileMode.Create);
             int ReadLen = ReceiveStream.Read(save, 0, 10240);
             while (ReadLen > 0)
             {
-                xx.Write(save, 0, ReadLen);
+                ConfigFile.Write(save, 0, ReadLen);
                 ReadLen = ReceiveStream.Read(save, 0, save.Length);
             }
-            xx.Close();
+            ConfigFile.Close();
             ReceiveStream.Close();
         }
         /// <summary>
@@ -1175,7 +1172,6 @@ namespace JALRATIX.IPUpgradeTool
         private void InitIPIAPConfig()
         {
             Init_DeviceInfo();
-            byte[] Buf = new byte[10240];
             string str = "";
             StreamReader r = null;
             try
@@ -1190,18 +1186,18 @@ namespace JALRATIX.IPUpgradeTool
                 DefaultDevCnt = 4;
                 while ((str = r.ReadLine()) != null)
                 {
-                    string[] aa = str.Split('#');
-                    if (aa.Length != 10) continue;
+                    string[] fields = str.Split('#');
+                    if (fields.Length != 10) continue;
                     IAPCFG devinfo;
-                    devinfo.APPID = uint.Parse(aa[0], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    devinfo.APPVer = byte.Parse(aa[1], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    devinfo.DeviceName = aa[2];
-                    devinfo.AppStartAddress = uint.Parse(aa[3], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    devinfo.ParaAddress = uint.Parse(aa[4], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    devinfo.FlashSize = uint.Parse(aa[5], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    devinfo.IAPStartAddress = uint.Parse(aa[6], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    devinfo.PageSize = uint.Parse(aa[7], System.Globalization.NumberStyles.AllowHexSpecifier);
-                    devinfo.BaseAddress = uint.Parse(aa[8], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.APPID = uint.Parse(fields[0], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.APPVer = byte.Parse(fields[1], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.DeviceName = fields[2];
+                    devinfo.AppStartAddress = uint.Parse(fields[3], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.ParaAddress = uint.Parse(fields[4], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.FlashSize = uint.Parse(fields[5], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.IAPStartAddress = uint.Parse(fields[6], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.PageSize = uint.Parse(fields[7], System.Globalization.NumberStyles.AllowHexSpecifier);
+                    devinfo.BaseAddress = uint.Parse(fields[8], System.Globalization.NumberStyles.AllowHexSpecifier);
                     DeviceInfo[DefaultDevCnt] = devinfo;
                     DefaultDevCnt++;
                 }
