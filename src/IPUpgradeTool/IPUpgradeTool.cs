@@ -916,7 +916,7 @@ namespace JALRATIX.IPUpgradeTool
                             MessageBox.Show("没有选择设备，无法升级固件");
                             return;
                         }
-                        IAP_TelegramStatus = 2;
+                        IAP_TelegramStatus = IAP_STATUS_BUSY;
                         IAP_TelegramPos = 0;
                         IAP_StartFlag = true;
                         System.Net.IPAddress.TryParse(IPU_IPAddress.Text.Trim(), out remoteIP);
@@ -1087,7 +1087,7 @@ namespace JALRATIX.IPUpgradeTool
                     StopFlag = true;
                     break;
                 case 10:
-                    IAP_TelegramStatus = 2;
+                    IAP_TelegramStatus = IAP_STATUS_BUSY;
                     break;
                 case 11:
                     StopFlag = true;
