@@ -77,13 +77,13 @@ namespace JALRATIX.KBusTool.Common.Delegate
             /// <param name="value">赋值属性值</param>
             public static void SetEnable(object control, object value)
             {
-                bool is_visiable = false;
+                bool is_enabled = false;
                 try
                 {
                     // Convert.ToBoolean gives false for null and true for any non-zero number. A
                     // string must be "True" or "False", case-insensitive; other text throws
                     // FormatException.
-                    is_visiable = Convert.ToBoolean(value);
+                    is_enabled = Convert.ToBoolean(value);
                 }
                 catch (Exception error)
                 {
@@ -99,7 +99,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     }
                     else
                     {
-                        btn.Enabled = is_visiable;
+                        btn.Enabled = is_enabled;
                     }
                 }
                 catch
@@ -181,7 +181,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
             }
         }
         /// <summary>
-        /// ///委托访问TextBox控件
+        /// 委托访问TextBox控件
         /// </summary>
         public static class TextBox
         {
@@ -702,10 +702,10 @@ namespace JALRATIX.KBusTool.Common.Delegate
             /// <param name="value">赋值属性值</param>
             public static void SetEnable(object control, object value)
             {
-                bool is_visiable = false;
+                bool is_enabled = false;
                 try
                 {
-                    is_visiable = Convert.ToBoolean(value);
+                    is_enabled = Convert.ToBoolean(value);
                 }
                 catch (Exception error)
                 {
@@ -722,7 +722,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     else
                     {
                         // Disabling the TabControl also disables input to every page it contains.
-                        tbControl.Enabled = is_visiable;
+                        tbControl.Enabled = is_enabled;
                     }
                 }
                 catch
@@ -822,10 +822,10 @@ namespace JALRATIX.KBusTool.Common.Delegate
             /// <param name="value">赋值属性值</param>
             public static void SetEnable(object control, object value)
             {
-                bool is_visiable = false;
+                bool is_enabled = false;
                 try
                 {
-                    is_visiable = Convert.ToBoolean(value);
+                    is_enabled = Convert.ToBoolean(value);
                 }
                 catch (Exception error)
                 {
@@ -841,7 +841,7 @@ namespace JALRATIX.KBusTool.Common.Delegate
                     }
                     else
                     {
-                        lsView.Enabled = is_visiable;
+                        lsView.Enabled = is_enabled;
                     }
                 }
                 catch
